@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
-using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Assortment;
 
 namespace StopList

@@ -10,7 +10,6 @@ using System.Threading;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Organization;
-using StopList.Services;
 
 namespace StopList
 {

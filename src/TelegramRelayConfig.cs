@@ -36,6 +36,9 @@ namespace StopList
 
     public static class TelegramRelayConfigManager
     {
+        /// <summary>Environment variable that, when set, replaces the embedded BackendUrl.</summary>
+        public const string BackendUrlVariable = "STOPLIST_RELAY_URL";
+
         private static TelegramRelayConfig cachedConfig;
 
         /// <summary>
@@ -47,6 +50,9 @@ namespace StopList
 
             // Конфиг только вшитый — конечные пользователи не редактируют файлы.
             cachedConfig = new TelegramRelayConfig();
+            // Адрес ретранслятора можно заменить переменной окружения (тесты и запуски указывают 127.0.0.1).
+            var backendUrl = Environment.GetEnvironmentVariable(BackendUrlVariable);
+            if (!string.IsNullOrWhiteSpace(backendUrl)) cachedConfig.BackendUrl = backendUrl.Trim();
             PluginContext.Log.Info($"Telegram relay: using embedded config. Enabled: {cachedConfig.Enabled}, BackendUrl: {cachedConfig.BackendUrl}");
 
             return cachedConfig;

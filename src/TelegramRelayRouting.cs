@@ -1,6 +1,5 @@
 using System;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
 
 namespace StopList
 {

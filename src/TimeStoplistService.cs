@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Security;
 

@@ -1,0 +1,45 @@
+using Resto.Front.Api.Data.Security;
+using Xunit;
+
+namespace StopList.Tests
+{
+    public class HistoryTests : PluginTestBase
+    {
+        [Fact]
+        public void StopPeriodOpensAndClosesWithTheUsersAtTheTerminal()
+        {
+            var history = new TimeStoplistService();
+            var soup = PutOnStopList("Борщ");
+            history.UpdateStopList();
+
+            var open = Assert.Single(history.GetAllRecords());
+            Assert.Equal(soup.Product.Id, open.ProductId);
+            Assert.Equal("Система", open.UserName);
+            Assert.Null(open.EndTime);
+
+            Host.CurrentUser = new User { Name = "Иван" };
+            Host.RemoveFromStopList(soup);
+            history.UpdateStopList();
+
+            var closed = Assert.Single(history.GetAllRecords());
+            Assert.NotNull(closed.EndTime);
+            Assert.Equal("Иван", closed.RemovedByUserName);
+        }
+
+        [Fact]
+        public void OpenRecordIsRestoredAfterRestartAndNotOpenedAgain()
+        {
+            Host.CurrentUser = new User { Name = "Анна" };
+            var soup = PutOnStopList("Борщ");
+            new TimeStoplistService().UpdateStopList();
+
+            var restarted = new TimeStoplistService();
+            restarted.UpdateStopList();
+
+            var record = Assert.Single(restarted.GetAllRecords());
+            Assert.Equal("Анна", record.UserName);
+            Assert.Null(record.EndTime);
+            Assert.Equal(record.StartTime, restarted.GetCurrentStopStartTime(soup.Product.Id));
+        }
+    }
+}
