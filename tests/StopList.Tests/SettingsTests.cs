@@ -11,22 +11,24 @@ namespace StopList.Tests
         [Fact]
         public void LockScreenSettingIsReadBackFromTheRegistryAfterReload()
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
+            // Under Mono, closing one handle of a key invalidates the others, so each step opens its own.
+            object saved;
+            using (var key = Registry.CurrentUser.CreateSubKey(KeyPath)) saved = key.GetValue(ValueName);
+            try
             {
-                var saved = key.GetValue(ValueName);
-                try
-                {
-                    SettingsManager.SetStopListOnLockScreenEnabled(false);
-                    SettingsManager.ReloadSettings();
+                SettingsManager.SetStopListOnLockScreenEnabled(false);
+                SettingsManager.ReloadSettings();
 
-                    Assert.False(SettingsManager.IsStopListOnLockScreenEnabled());
-                }
-                finally
+                Assert.False(SettingsManager.IsStopListOnLockScreenEnabled());
+            }
+            finally
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(KeyPath))
                 {
                     if (saved == null) key.DeleteValue(ValueName, false);
                     else key.SetValue(ValueName, saved, RegistryValueKind.DWord);
-                    SettingsManager.ReloadSettings();
                 }
+                SettingsManager.ReloadSettings();
             }
         }
     }
