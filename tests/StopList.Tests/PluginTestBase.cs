@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Assortment;
@@ -46,6 +47,18 @@ namespace StopList.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Polls the condition for up to ten seconds.</summary>
+        protected static bool WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(100);
+            }
+            return true;
         }
 
         protected void SetOrganisationUid(string uid) => Host.Restaurant = new Restaurant { IikoUid = uid };
