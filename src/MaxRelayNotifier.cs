@@ -280,7 +280,7 @@ namespace StopList
                     request.Headers.Add("X-Api-Key", config.ApiKey);
                     request.Headers.Add("X-Signature", "sha256=" + ComputeHmacHex(config.ApiKey, json));
 
-                    var response = await httpClient.SendAsync(request).ConfigureAwait(false);
+                    using var response = await httpClient.SendAsync(request).ConfigureAwait(false);
                     var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     if (response.IsSuccessStatusCode)
@@ -393,6 +393,8 @@ namespace StopList
             }
             catch
             {
+                // The unreadable file is moved aside, so the caller's next save does not overwrite it.
+                File.Move(path, path + ".unreadable-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
                 return new List<MaxRelayOutboxItem>();
             }
         }

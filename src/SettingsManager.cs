@@ -92,9 +92,8 @@ namespace StopList
                 catch (Exception ex)
                 {
                     PluginContext.Log.Error($"Error saving settings to registry: {ex.Message}", ex);
-                    // Even if the write fails, the cache takes the new value, so the setting holds
-                    // for this session but is lost on restart. No exception reaches the caller.
-                    _cachedValue = enabled;
+                    // The cache keeps the old value and the caller sees the error.
+                    throw;
                 }
             }
         }

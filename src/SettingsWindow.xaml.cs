@@ -38,16 +38,15 @@ namespace StopList
         }
 
         /// <summary>
-        /// SetStopListOnLockScreenEnabled logs and swallows registry errors, so the success message
-        /// appears even when the registry write failed.
+        /// A failed registry write reaches the catch below, so the success message appears only
+        /// when the setting was saved.
         /// </summary>
         private void EnableButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 SettingsManager.SetStopListOnLockScreenEnabled(true);
-                // The status is refreshed from the cache, which already holds the new value
-                // whether or not the write succeeded.
+                // The status is refreshed from the cache, which now holds the saved value.
                 UpdateStatus();
                 MessageBox.Show(
                     "Стоп-лист на экране входа включен.\n\n" +
@@ -67,8 +66,7 @@ namespace StopList
         }
 
         /// <summary>
-        /// This mirrors EnableButton_Click with the value false, and the same swallowed-error
-        /// behaviour applies.
+        /// This mirrors EnableButton_Click with the value false, and errors are shown the same way.
         /// </summary>
         private void DisableButton_Click(object sender, RoutedEventArgs e)
         {

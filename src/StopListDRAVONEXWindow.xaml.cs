@@ -199,18 +199,16 @@ namespace StopList
         Hide(); // Только скрываем
     };
 
-            // Принудительно поддерживаем окно поверх всех элементов
+            // Принудительно поддерживаем окно поверх всех элементов, не забирая фокус у других окон
             Deactivated += (s, e) =>
             {
                 BringWindowToTop();
-                Activate(); // Немедленная реактивация
             };
 
-            // Обработчик потери фокуса для немедленной реактивации
+            // При потере фокуса окно остаётся поверх, но фокус не возвращается
             LostFocus += (s, e) =>
             {
                 BringWindowToTop();
-                Activate(); // Немедленная реактивация
             };
 
             // Обработчик активации для защиты окна
@@ -343,6 +341,7 @@ namespace StopList
             if (e.ChangedButton == MouseButton.Left)
             {
                 Point clickPoint = e.GetPosition(this);
+                Point screenPoint = new Point(Left + clickPoint.X, Top + clickPoint.Y);
                 double cornerSize = 10;
                 
                 // Проверяем углы для ресайза
@@ -351,10 +350,10 @@ namespace StopList
                     // Левый-верхний угол
                     isResizing = true;
                     resizeEdge = HTTOPLEFT;
-                    // GetPosition(null) is relative to this window, and the window moves during
-                    // left or top resizes. The delta then comes from a moving origin, which is why
-                    // only the start geometry is used to compute new values.
-                    resizeStartPoint = e.GetPosition(null);
+                    // The start point is kept in screen units (window origin plus the click
+                    // point), so the delta does not follow the window as it moves during left or
+                    // top resizes.
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     resizeStartHeight = Height;
                     resizeStartLeft = Left;
@@ -366,7 +365,7 @@ namespace StopList
                     // Правый-верхний угол
                     isResizing = true;
                     resizeEdge = HTTOPRIGHT;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     resizeStartHeight = Height;
                     resizeStartTop = Top;
@@ -377,7 +376,7 @@ namespace StopList
                     // Левый-нижний угол
                     isResizing = true;
                     resizeEdge = HTBOTTOMLEFT;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     resizeStartHeight = Height;
                     resizeStartLeft = Left;
@@ -388,7 +387,7 @@ namespace StopList
                     // Правый-нижний угол
                     isResizing = true;
                     resizeEdge = HTBOTTOMRIGHT;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     resizeStartHeight = Height;
                     CaptureMouse();
@@ -399,7 +398,7 @@ namespace StopList
                     // Левый край
                     isResizing = true;
                     resizeEdge = HTLEFT;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     resizeStartLeft = Left;
                     CaptureMouse();
@@ -409,7 +408,7 @@ namespace StopList
                     // Правый край
                     isResizing = true;
                     resizeEdge = HTRIGHT;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartWidth = Width;
                     CaptureMouse();
                 }
@@ -418,7 +417,7 @@ namespace StopList
                     // Верхний край
                     isResizing = true;
                     resizeEdge = HTTOP;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartHeight = Height;
                     resizeStartTop = Top;
                     CaptureMouse();
@@ -428,7 +427,7 @@ namespace StopList
                     // Нижний край
                     isResizing = true;
                     resizeEdge = HTBOTTOM;
-                    resizeStartPoint = e.GetPosition(null);
+                    resizeStartPoint = screenPoint;
                     resizeStartHeight = Height;
                     CaptureMouse();
                 }
@@ -455,7 +454,8 @@ namespace StopList
             if (isResizing && 
                 e.LeftButton == MouseButtonState.Pressed)
             {
-                Point currentPoint = e.GetPosition(null);
+                Point currentPoint = e.GetPosition(this);
+                currentPoint.Offset(Left, Top);
                 double deltaX = currentPoint.X - resizeStartPoint.X;
                 double deltaY = currentPoint.Y - resizeStartPoint.Y;
                 
@@ -550,11 +550,10 @@ namespace StopList
                 e.LeftButton == MouseButtonState.Pressed)
             {
                 Point currentPoint = e.GetPosition(this);
-                Point screenPoint = PointToScreen(currentPoint);
+                // The window origin plus the pointer inside it gives the pointer position in the
+                // same device-independent units as Left and Top, at any display scaling.
+                Point screenPoint = new Point(Left + currentPoint.X, Top + currentPoint.Y);
                 
-                // The result is screen coordinates, used directly as Left and Top. This assumes
-                // device-independent units equal screen pixels, which holds only at 100% display
-                // scaling.
                 double newLeft = screenPoint.X - dragStartPoint.X;
                 double newTop = screenPoint.Y - dragStartPoint.Y;
 

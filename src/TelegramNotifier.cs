@@ -65,7 +65,7 @@ namespace StopList
 
         /// <summary>
         /// The caller must hold outboxLock. A missing, blank or unparsable file all yield an empty
-        /// list. A corrupt file is therefore treated as empty, and the next save replaces it.
+        /// list. A corrupt file is moved aside first, so the next save does not replace it.
         /// </summary>
         private static List<TelegramOutboxItem> LoadOutboxUnsafe()
         {
@@ -89,6 +89,7 @@ namespace StopList
             }
             catch
             {
+                File.Move(filePath, filePath + ".unreadable-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
                 return new List<TelegramOutboxItem>();
             }
         }
@@ -221,7 +222,7 @@ namespace StopList
                     new KeyValuePair<string, string>("parse_mode", "HTML")
                 });
 
-                HttpResponseMessage response = await httpClient.PostAsync(url, formData).ConfigureAwait(false);
+                using HttpResponseMessage response = await httpClient.PostAsync(url, formData).ConfigureAwait(false);
                 string responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 if (response.IsSuccessStatusCode)
@@ -917,7 +918,7 @@ namespace StopList
                         new KeyValuePair<string, string>("parse_mode", "HTML")
                     });
 
-                    HttpResponseMessage response = await httpClient.PostAsync(url, formData).ConfigureAwait(false);
+                    using HttpResponseMessage response = await httpClient.PostAsync(url, formData).ConfigureAwait(false);
                     string responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     if (!response.IsSuccessStatusCode)

@@ -541,7 +541,7 @@ namespace StopList
                     // X-Api-Key.
                     request.Headers.Add("X-Signature", "sha256=" + ComputeHmacHex(effectiveApiKey, json));
 
-                    HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
+                    using HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
                     string responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                     if (response.IsSuccessStatusCode)
@@ -667,8 +667,9 @@ namespace StopList
         }
 
         /// <summary>
-        /// "Unsafe" means the caller must hold outboxLock. A missing, empty or unreadable file
-        /// gives an empty list, so a corrupt outbox is discarded on the next save.
+        /// "Unsafe" means the caller must hold outboxLock. A missing or empty file gives an empty
+        /// list. A file that cannot be read or parsed is moved aside first, so the next save does
+        /// not overwrite it; if it cannot be moved either, this throws and the caller saves nothing.
         /// </summary>
         private static List<TelegramRelayOutboxItem> LoadOutboxUnsafe()
         {
@@ -690,6 +691,7 @@ namespace StopList
             }
             catch
             {
+                File.Move(path, path + ".unreadable-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
                 return new List<TelegramRelayOutboxItem>();
             }
         }

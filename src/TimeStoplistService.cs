@@ -77,6 +77,8 @@ namespace StopList
     {
         private readonly string dataFilePath;
         private List<TimeStoplistRecord> records;
+        /// <summary>Set when the data file could not be read; the first save moves it aside.</summary>
+        private bool dataFileUnreadable;
         /// <summary>
         /// Product ids that were in the stop list at the last update. This set is compared with the
         /// next snapshot.
@@ -360,6 +362,11 @@ namespace StopList
         {
             try
             {
+                if (dataFileUnreadable && File.Exists(dataFilePath))
+                {
+                    File.Move(dataFilePath, dataFilePath + ".unreadable-" + DateTime.Now.ToString("yyyyMMddHHmmss"));
+                }
+                dataFileUnreadable = false;
                 var json = JsonConvert.SerializeObject(records, Formatting.Indented);
                 // The whole list is rewritten on every change. A failed write is only logged, so
                 // the data in memory and on disk can drift apart.
@@ -380,8 +387,8 @@ namespace StopList
                 {
                     var json = File.ReadAllText(dataFilePath);
                     // A file that holds JSON null gives an empty list. A file that cannot be
-                    // parsed is replaced in memory by an empty list, and the next save overwrites
-                    // it.
+                    // read is replaced in memory by an empty list, and the next save first moves
+                    // it aside.
                     records = JsonConvert.DeserializeObject<List<TimeStoplistRecord>>(json) ?? new List<TimeStoplistRecord>();
                     PluginContext.Log.Info(string.Format("Records loaded successfully. Total records: {0}", records.Count));
                 }
@@ -394,6 +401,7 @@ namespace StopList
             {
                 PluginContext.Log.Error("Error loading records: " + ex.Message, ex);
                 records = new List<TimeStoplistRecord>();
+                dataFileUnreadable = true;
             }
         }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using Resto.Front.Api.Data.Security;
 using Xunit;
 
@@ -40,6 +41,22 @@ namespace StopList.Tests
             Assert.Equal("Анна", record.UserName);
             Assert.Null(record.EndTime);
             Assert.Equal(record.StartTime, restarted.GetCurrentStopStartTime(soup.Product.Id));
+        }
+
+        [Fact]
+        public void UnreadableHistoryFileIsMovedAsideNotOverwritten()
+        {
+            var folder = Path.Combine(DataFolder, "iiko", "StopList");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "stoplist_history.json"), "[{\"ProductId\":\"");
+
+            var history = new TimeStoplistService();
+            PutOnStopList("Борщ");
+            history.UpdateStopList();
+
+            var aside = Assert.Single(Directory.GetFiles(folder, "stoplist_history.json.unreadable-*"));
+            Assert.Equal("[{\"ProductId\":\"", File.ReadAllText(aside));
+            Assert.Equal("Борщ", Assert.Single(new TimeStoplistService().GetAllRecords()).ProductName);
         }
     }
 }
