@@ -8,10 +8,10 @@ namespace StopList
 {
     public class StopListService
     {
-        private readonly StopList.TimeStoplistService history;
+        private readonly TimeStoplistService history;
         private readonly object lockObject = new object();
 
-        public StopListService(StopList.TimeStoplistService history = null)
+        public StopListService(TimeStoplistService history = null)
         {
             this.history = history;
             PluginContext.Log.Info("StopListService initialized.");
@@ -48,7 +48,7 @@ namespace StopList
                         // The result is keyed by product and size, so one product can appear more
                         // than once; the grouping by ProductId further down keeps only the first
                         // entry per product.
-                        var stopProductsAndAmounts = StopList.StopListApiCompat.GetStopListRemainingAmounts();
+                        var stopProductsAndAmounts = StopListApiCompat.GetStopListRemainingAmounts();
                         
                         if (stopProductsAndAmounts != null)
                         {

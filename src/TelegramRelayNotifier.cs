@@ -208,7 +208,7 @@ namespace StopList
                     UserName = record.UserName ?? "",
                     RemovedByUserName = record.RemovedByUserName ?? "",
                     StartTimeUtc = record.StartTime.ToUniversalTime(),
-                    EndTimeUtc = record.EndTime.HasValue ? record.EndTime.Value.ToUniversalTime() : (DateTime?)null,
+                    EndTimeUtc = record.EndTime?.ToUniversalTime(),
                     DurationText = record.DurationFormatted ?? "",
                     Status = record.Status ?? "",
                     PluginInstanceId = GetPluginInstanceId(),

@@ -62,7 +62,7 @@ namespace StopList
         {
             string searchText = SearchTextBox.Text?.Trim().ToLower() ?? "";
 
-            var filtered = (IEnumerable<TimeStoplistRecord>)allRecords;
+            IEnumerable<TimeStoplistRecord> filtered = allRecords;
 
             if (!string.IsNullOrEmpty(searchText))
             {
