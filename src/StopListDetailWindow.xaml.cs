@@ -107,11 +107,11 @@ namespace StopList
                 return;
             }
             
-            // Устанавливаем количество столбцов = 3 за раз
-            int columnsPerClick = 3;
+            // Устанавливаем количество столбцов = 3 в строке
+            int columnsPerRow = 3;
             // Rows are rounded up so a partial last row still gets a row definition: 7 items give
             // ceil(7 / 3) = 3 rows.
-            int totalRows = (int)Math.Ceiling((double)items.Count / columnsPerClick);
+            int totalRows = (int)Math.Ceiling((double)items.Count / columnsPerRow);
             
             // Создаем строки Grid
             for (int row = 0; row < totalRows; row++)
@@ -130,8 +130,8 @@ namespace StopList
                 {
                     // Fills each row left to right before moving down: index 4 goes to row 1,
                     // column 1.
-                    int row = index / columnsPerClick;
-                    int col = index % columnsPerClick;
+                    int row = index / columnsPerRow;
+                    int col = index % columnsPerRow;
                     
                     var itemElement = CreateDetailItem(item);
                     Grid.SetRow(itemElement, row);

@@ -238,10 +238,10 @@ namespace StopList
         {
             try
             {
-                var host = PluginContext.Operations.GetHostTerminalsGroup();
-                if (host != null && !string.IsNullOrWhiteSpace(host.Name))
+                var group = PluginContext.Operations.GetHostTerminalsGroup();
+                if (group != null && !string.IsNullOrWhiteSpace(group.Name))
                 {
-                    return host.Name;
+                    return group.Name;
                 }
             }
             catch

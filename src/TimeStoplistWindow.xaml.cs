@@ -121,9 +121,7 @@ namespace StopList
             var startDate = DateTime.Today.AddDays(-7);
             var endDate = DateTime.Today.AddDays(1);
 
-            var filteredRecords = service.GetRecordsByPeriod(startDate, endDate);
-
-            LoadData(filteredRecords);
+            LoadData(service.GetRecordsByPeriod(startDate, endDate));
         }
 
         private void ClearOldButton_Click(object sender, RoutedEventArgs e)
