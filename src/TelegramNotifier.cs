@@ -655,10 +655,8 @@ namespace StopList
                 message.AppendLine("✅ <b>ЗАКАНЧИВАЮТСЯ:</b> Нет блюд");
             }
 
-            string finalMessage = message.ToString();
-            
             // Добавляем префикс с названием группы
-            return AddGroupPrefix(finalMessage);
+            return AddGroupPrefix(message.ToString());
         }
 
         public static void Send24HoursReport(List<TimeStoplistRecord> records)
@@ -835,10 +833,8 @@ namespace StopList
                 message.AppendLine("✅ Нет блюд в стопе более 24 часов");
             }
 
-            string finalMessage = message.ToString();
-            
             // Добавляем префикс с названием группы
-            return AddGroupPrefix(finalMessage);
+            return AddGroupPrefix(message.ToString());
         }
 
         /// <summary>

@@ -481,8 +481,7 @@ namespace StopList
         {
             try
             {
-                var endpoint = "/events/stoplist";
-                var requestUrl = config.BackendUrl.TrimEnd('/') + endpoint;
+                var requestUrl = config.BackendUrl.TrimEnd('/') + "/events/stoplist";
                 // The iikoUid is resolved at send time, not enqueue time, so the value can differ
                 // from the one present when the item was queued.
                 var iikoUid = TelegramRelayRouting.ResolveIikoUid();
